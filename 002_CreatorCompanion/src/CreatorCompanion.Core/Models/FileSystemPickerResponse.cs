@@ -1,0 +1,3 @@
+namespace VCCApp.Models;
+
+public record struct FileSystemPickerResponse (string Path, string[] Paths);

@@ -1,0 +1,5 @@
+using LiteDB;
+
+namespace VCCApp.Models;
+
+public record struct RemoveUnityVersionRequest(ObjectId id);

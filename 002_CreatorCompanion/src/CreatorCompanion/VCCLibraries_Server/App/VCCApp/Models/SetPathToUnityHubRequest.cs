@@ -1,0 +1,3 @@
+namespace VCCApp.Models;
+
+public record struct SetPathToUnityHubRequest(string pathToUnityHub);

@@ -1,0 +1,3 @@
+namespace VCCApp.Models;
+
+public record struct SetPreferredUnityVersionRequest(string path, string majorVersion);

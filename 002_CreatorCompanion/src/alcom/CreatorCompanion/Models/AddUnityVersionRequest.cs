@@ -1,0 +1,3 @@
+namespace VCCApp.Models;
+
+public record struct AddUnityVersionRequest(string unityPath, string unityVersion);
