@@ -6,8 +6,7 @@ using System.Net.WebSockets;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using CommandLine;
-using MeaMod.DNS.Model;
-using MeaMod.DNS.Multicast;
+using Makaretu.Dns;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using Serilog.Events;
@@ -151,6 +150,8 @@ public abstract class Program
             var settingErrorUrl = _devMode ? "http://localhost:3000/error/settingsError" : WebAppStaticURL + "error/settingsError";
 
             MainWindow = CreateWindow(WindowTitle, _devMode);
+            _applicationHost = Builder.Build();
+            await _applicationHost.StartAsync();
 
             VRCLibLogger.LogVerbose($"Loading the error page at {_bootSw.Elapsed:g}");
             MainWindow.Load(settingErrorUrl);
@@ -414,7 +415,7 @@ public abstract class Program
                         Timestamp = timestamp.DateTime
                     }
                 });
-            }).Wait();
+            });
         }
     }
     

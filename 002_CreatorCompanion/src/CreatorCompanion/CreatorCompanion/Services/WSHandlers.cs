@@ -3,6 +3,7 @@ using Serilog.Events;
 using VCCApp.Models;
 using VRC.PackageManagement;
 using VRC.PackageManagement.Core;
+using LogEvent = VCCApp.Models.LogEvent;
 
 namespace VCCApp.Services;
 

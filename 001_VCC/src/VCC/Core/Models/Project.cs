@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using LiteDB;
+using VRC.PackageManagement.Core.Types;
+
+namespace VRC.CreatorCompanion.Core.Models
+{
+    public class Project
+    {
+        public Project()
+        {
+        }
+
+        public Project(string path)
+        {
+            Path = path;
+            Name = System.IO.Path.GetFileName(path.TrimEnd('/', '\\'));
+            UnityVersion = ReadUnityVersion(path);
+            LastModified = DateTime.Now;
+        }
+
+        public Project(UnityProject project, DateTime lastModified) : this(project.Path)
+        {
+            LastModified = lastModified;
+        }
+
+        public ObjectId ProjectId { get; set; }
+        public string Path { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string UnityVersion { get; set; } = "";
+        public DateTime LastModified { get; set; }
+        public bool Favorite { get; set; }
+
+        [BsonIgnore]
+        public bool UnityVersionInstalled { get; set; }
+
+        public void UpdateFromUnityProject(UnityProject project)
+        {
+            Path = project.Path;
+            Name = System.IO.Path.GetFileName(project.Path.TrimEnd('/', '\\'));
+            UnityVersion = ReadUnityVersion(project.Path);
+            VCCDatabase.Instance.ProjectsCollection.Update(this);
+        }
+
+        public void UpdateLastModified()
+        {
+            LastModified = DateTime.Now;
+            VCCDatabase.Instance.ProjectsCollection.Update(this);
+        }
+
+        public void CheckInstalledUnityVersion(List<UnityVersion> unityVersions)
+        {
+            UnityVersionInstalled = unityVersions.Any(v => v.Version == UnityVersion);
+        }
+
+        // m_EditorVersion in ProjectSettings/ProjectVersion.txt, "" when there is none
+        public static string ReadUnityVersion(string projectPath)
+        {
+            var versionFile = System.IO.Path.Combine(projectPath, "ProjectSettings", "ProjectVersion.txt");
+            if (!File.Exists(versionFile)) return "";
+            var line = File.ReadLines(versionFile).FirstOrDefault(l => l.StartsWith("m_EditorVersion:"));
+            return line?.Substring("m_EditorVersion:".Length).Trim() ?? "";
+        }
+
+        public static explicit operator UnityProject(Project project) => new UnityProject(project.Path);
+
+        public static explicit operator Project(UnityProject project) => new Project(project.Path);
+    }
+}

@@ -1,0 +1,31 @@
+// Replacement for the VRC package-manager library's logger (the library is not served by any registry).
+using Serilog;
+using Serilog.Events;
+using VRC.PackageManagement.Core;
+
+namespace VRC.PackageManagement;
+
+public static class VRCLibLogger
+{
+    public static string LogPath { get; } = System.IO.Path.Combine(Constants.DataFolder, "Logs", "vcc.log");
+
+    public static ILogger Log { get; private set; } = Serilog.Core.Logger.None;
+
+    public static void SetLoggerDirectly(ILogger logger) => Log = logger;
+
+    public static void LogVerbose(string? message) => Log.Verbose("{Message:l}", message);
+
+    public static void LogInfo(string message) => Log.Information("{Message:l}", message);
+
+    public static void LogWarning(string message) => Log.Warning("{Message:l}", message);
+
+    public static void LogError(string? message) => Log.Error("{Message:l}", message);
+
+    public static void LogError(Exception exception, string messageTemplate, params object?[] args) => Log.Error(exception, messageTemplate, args);
+
+    public static void StdOut(object sender, CustomDataReceivedEventArgs e) => throw new NotImplementedException();
+
+    public static void StdErr(object sender, CustomDataReceivedEventArgs e) => throw new NotImplementedException();
+
+    public static void SaveStringAsLog(string content, string logName) => throw new NotImplementedException();
+}

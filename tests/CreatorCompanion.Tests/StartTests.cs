@@ -1,0 +1,43 @@
+namespace CreatorCompanion.Tests;
+
+public class StartTests
+{
+    [Fact]
+    public void StartServesWebAppAndApiAndClosesOnCommand()
+    {
+        using var app = new TestApp();
+        var index = TestApp.GetPage(app.StaticUrl + "project");
+        Assert.Contains($"const apiUrl = \"localhost:{app.ApiPort}\"", index);
+        Assert.True(app.Get("settings").GetProperty("success").GetBoolean());
+
+        Assert.True(app.Post("commands/closeVCC").GetProperty("success").GetBoolean());
+        Assert.True(app.Process.WaitForExit(30000));
+    }
+
+    [Fact]
+    public void UnreadableSettingsShowTheSettingsErrorPage()
+    {
+        var home = Directory.CreateTempSubdirectory("vcc-test-").FullName;
+        var dataFolder = Path.Combine(home, ".local", "share", "WeldaRiaCreatorCompanion");
+        Directory.CreateDirectory(dataFolder);
+        File.WriteAllText(Path.Combine(dataFolder, "settings.json"), "{ not json");
+        using var app = new TestApp(home);
+        Assert.EndsWith("/error/settingsError", app.ShownUrl);
+        Assert.Contains("settingsError", TestApp.GetPage(app.ShownUrl));
+        Directory.Delete(home, true);
+    }
+
+    [Fact]
+    public void CorruptDatabaseEndsInTheCrashPageWithTheLog()
+    {
+        var home = Directory.CreateTempSubdirectory("vcc-test-").FullName;
+        var dataFolder = Path.Combine(home, ".local", "share", "WeldaRiaCreatorCompanion");
+        Directory.CreateDirectory(dataFolder);
+        File.WriteAllBytes(Path.Combine(dataFolder, "vcc.liteDb"), Enumerable.Repeat((byte)0x5A, 16384).ToArray());
+        using var app = new TestApp(home);
+        var page = File.ReadAllText(app.ShownUrl);
+        Assert.Contains(Path.Combine(dataFolder, "Logs"), page);
+        Assert.Contains("[ERR] Creator Companion crashed", page);
+        Directory.Delete(home, true);
+    }
+}
