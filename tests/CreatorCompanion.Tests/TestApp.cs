@@ -16,6 +16,7 @@ namespace CreatorCompanion.Tests;
 public sealed class TestApp : IDisposable
 {
     public static readonly string AppDirectory = AppContext.BaseDirectory;
+    public static readonly string RepoRoot = Path.GetFullPath(Path.Combine(AppDirectory, "..", "..", "..", "..", ".."));
 
     private readonly StringBuilder _output = new();
     private readonly bool _ownsHome;
@@ -107,6 +108,15 @@ public sealed class TestApp : IDisposable
     public JsonElement Post(string path, object? body = null) => Call(HttpMethod.Post, path, body);
     public JsonElement Delete(string path, object? body = null) => Call(HttpMethod.Delete, path, body);
 
+    /// <summary>Makes the plainest Unity project folder (Assets/, ProjectSettings/ProjectVersion.txt).</summary>
+    public static string MakeUnityProject(string path, string unityVersion = "2022.3.22f1")
+    {
+        Directory.CreateDirectory(Path.Combine(path, "Assets"));
+        Directory.CreateDirectory(Path.Combine(path, "ProjectSettings"));
+        File.WriteAllText(Path.Combine(path, "ProjectSettings", "ProjectVersion.txt"), $"m_EditorVersion: {unityVersion}\n");
+        return path;
+    }
+
     public WsClient ConnectWebSocket(bool asFrontend = true) => new(ApiPort, asFrontend ? StaticUrl.TrimEnd('/') : null);
 
     public void Dispose()
@@ -194,4 +204,30 @@ public sealed class WsClient : IDisposable
     }
 
     public void Dispose() => Socket.Dispose();
+}
+
+/// <summary>The stand-in repository server (stubs/repos/serve.sh) on the port the default settings name.</summary>
+public sealed class RepoServer : IDisposable
+{
+    public const int Port = 8765;
+    public static readonly string Url = $"http://localhost:{Port}/";
+
+    public RepoServer()
+    {
+        var startInfo = new ProcessStartInfo("bash") { RedirectStandardOutput = true, RedirectStandardError = true };
+        startInfo.ArgumentList.Add(Path.Combine(TestApp.RepoRoot, "stubs", "repos", "serve.sh"));
+        startInfo.ArgumentList.Add(Port.ToString());
+        Process = Process.Start(startInfo)!;
+        Process.BeginOutputReadLine();
+        Process.BeginErrorReadLine();
+        TestApp.GetPage(Url);
+    }
+
+    public Process Process { get; }
+
+    public void Dispose()
+    {
+        Process.Kill(true);
+        Process.WaitForExit(10000);
+    }
 }
