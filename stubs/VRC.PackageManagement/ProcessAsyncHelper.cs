@@ -1,5 +1,6 @@
 // Replacement for the VRC package-manager library's process runner.
 using System.Diagnostics;
+using System.Text;
 
 namespace VRC.PackageManagement.Core;
 
@@ -19,8 +20,25 @@ public static class ProcessAsyncHelper
     }
 
     public static Task<Result> RunAsync(ProcessStartInfo startInfo, Action<object, CustomDataReceivedEventArgs>? stdOutCallback = null, Action<object, CustomDataReceivedEventArgs>? stdErrCallback = null) =>
-        throw new NotImplementedException();
+        RunAsync(new Process { StartInfo = startInfo }, stdOutCallback, stdErrCallback);
 
-    public static Task<Result> RunAsync(Process process, Action<object, CustomDataReceivedEventArgs>? stdOutCallback = null, Action<object, CustomDataReceivedEventArgs>? stdErrCallback = null) =>
-        throw new NotImplementedException();
+    public static Task<Result> RunAsync(Process process, Action<object, CustomDataReceivedEventArgs>? stdOutCallback = null, Action<object, CustomDataReceivedEventArgs>? stdErrCallback = null)
+    {
+        var stdOut = new StringBuilder();
+        process.OutputDataReceived += (sender, e) =>
+        {
+            if (e.Data == null) return;
+            stdOut.AppendLine(e.Data);
+            stdOutCallback?.Invoke(sender, new CustomDataReceivedEventArgs(e.Data));
+        };
+        process.ErrorDataReceived += (sender, e) =>
+        {
+            if (e.Data != null) stdErrCallback?.Invoke(sender, new CustomDataReceivedEventArgs(e.Data));
+        };
+        process.Start();
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        // started here, so a process that cannot start throws to the caller; completes once the output has been read
+        return process.WaitForExitAsync().ContinueWith(_ => new Result { ExitCode = process.ExitCode, StdOut = stdOut.ToString() });
+    }
 }

@@ -23,9 +23,10 @@ public static class VRCLibLogger
 
     public static void LogError(Exception exception, string messageTemplate, params object?[] args) => Log.Error(exception, messageTemplate, args);
 
-    public static void StdOut(object sender, CustomDataReceivedEventArgs e) => throw new NotImplementedException();
+    public static void StdOut(object sender, CustomDataReceivedEventArgs e) => Log.Information("{Message:l}", e.Data);
 
-    public static void StdErr(object sender, CustomDataReceivedEventArgs e) => throw new NotImplementedException();
+    public static void StdErr(object sender, CustomDataReceivedEventArgs e) => Log.Error("{Message:l}", e.Data);
 
-    public static void SaveStringAsLog(string content, string logName) => throw new NotImplementedException();
+    public static void SaveStringAsLog(string content, string logName) =>
+        System.IO.File.WriteAllText(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(LogPath)!, logName + ".log"), content);
 }
