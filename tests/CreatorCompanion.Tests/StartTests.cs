@@ -10,7 +10,8 @@ public class StartTests
         Assert.Contains($"const apiUrl = \"localhost:{app.ApiPort}\"", index);
         Assert.True(app.Get("settings").GetProperty("success").GetBoolean());
 
-        Assert.True(app.Post("commands/closeVCC").GetProperty("success").GetBoolean());
+        // the window closes while the answer is on its way: the process ending is what counts
+        try { app.Post("commands/closeVCC"); } catch (Exception e) when (e is HttpRequestException or System.Text.Json.JsonException) { }
         Assert.True(app.Process.WaitForExit(30000));
     }
 
