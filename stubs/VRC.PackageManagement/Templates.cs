@@ -1,5 +1,6 @@
 // Replacement for the VRC package-manager library: project templates.
 using Newtonsoft.Json;
+using VRC.PackageManagement.Core.Types.Packages;
 
 namespace VRC.PackageManagement.Core;
 
@@ -17,9 +18,13 @@ public static class Templates
         public string version = "";
     }
 
-    public static List<string> GetAllTemplates() => throw new NotImplementedException();
+    // template folders (those holding a template manifest) in the official, then the user templates folder
+    public static List<string> GetAllTemplates() =>
+        new[] { OfficialTemplatePath, UserTemplatePath }.Where(Directory.Exists)
+            .SelectMany(Directory.GetDirectories).Where(dir => File.Exists(Path.Combine(dir, ManifestFileName))).ToList();
 
-    public static List<Manifest?> GetManifestsForTemplates(List<string> templatePaths) => throw new NotImplementedException();
+    public static List<Manifest?> GetManifestsForTemplates(List<string> templatePaths) =>
+        templatePaths.Select(dir => File.Exists(Path.Combine(dir, ManifestFileName)) ? GetManifestInDir(dir) : null).ToList();
 
     public static Manifest GetManifestInDir(string templateDir) =>
         JsonConvert.DeserializeObject<Manifest>(File.ReadAllText(Path.Combine(templateDir, ManifestFileName)))!;
@@ -30,5 +35,11 @@ public static class Templates
         return File.Exists(Path.Combine(dir, ManifestFileName)) ? GetManifestInDir(dir) : null;
     }
 
-    public static Task<bool> CreateProjectFromTemplate(string projectPath, string templatePath) => throw new NotImplementedException();
+    // copies the template's project (without its template manifest), then installs the packages its vpm-manifest.json locks
+    public static Task<bool> CreateProjectFromTemplate(string projectPath, string templatePath)
+    {
+        Utilities.DirectoryCopy(templatePath, projectPath, true);
+        File.Delete(Path.Combine(projectPath, ManifestFileName));
+        return Task.FromResult(VPMProjectManifest.Resolve(projectPath));
+    }
 }
