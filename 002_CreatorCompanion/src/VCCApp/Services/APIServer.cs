@@ -402,7 +402,7 @@ public class ApiServer
                 timeoutTokenSource.Cancel();
                 timeoutTokenSource.Dispose();
             }
-            var resultJson = JsonSerializer.Serialize(result!, JsonOptions);
+            var resultJson = JsonSerializer.Serialize<object>(result!, JsonOptions);
             await new MemoryStream(Encoding.UTF8.GetBytes(resultJson)).CopyToAsync(context.Response.OutputStream, Token);
 
         }
