@@ -209,6 +209,8 @@ namespace VRC.CreatorCompanion.Core
             hubProcess.BeginOutputReadLine();
             if (!hubProcess.WaitForExit(60 * 1000))
                 VRCLibLogger.LogError("Unity Hub took longer than 60s to list editors");
+            else
+                hubProcess.WaitForExit(); // lets the output handler see every line
 
             return linelist;
         }
