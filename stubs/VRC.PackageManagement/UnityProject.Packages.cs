@@ -81,7 +81,7 @@ public partial class UnityProject
     internal List<VRCPackageManifest> Candidates(string packageId)
     {
         var showPrerelease = Settings.Load()!.showPrereleasePackages;
-        var projectUnity = MinorUnityVersion(UnityVersion);
+        var projectUnity = MinorUnityVersion(TargetUnityVersion ?? UnityVersion);
         return Repos.All.SelectMany(r => r.GetAll()).Cast<VRCPackageManifest>()
             .Where(p => p.Id == packageId && (showPrerelease || !p.SemVer.IsPreRelease) && !(MinorUnityVersion(p.unity) > projectUnity)).ToList();
     }
