@@ -9,6 +9,8 @@ public class StartTests
         var index = TestApp.GetPage(app.StaticUrl + "project");
         Assert.Contains($"const apiUrl = \"localhost:{app.ApiPort}\"", index);
         Assert.True(app.Get("settings").GetProperty("success").GetBoolean());
+        // an error answer carries its error for the front end
+        Assert.Equal("Project id or path are not specified", app.Get("projects/project").GetProperty("error").GetString());
 
         // the window closes while the answer is on its way: the process ending is what counts
         try { app.Post("commands/closeVCC"); } catch (Exception e) when (e is HttpRequestException or System.Text.Json.JsonException) { }
