@@ -28,7 +28,7 @@ public partial class UnityProject
     internal bool IsInstalled(string packageId) => File.Exists(System.IO.Path.Combine(PackagesPath, packageId, "package.json"));
 
     // m_EditorVersion in ProjectSettings/ProjectVersion.txt ("2022.3.22f1"), "" when there is none
-    internal string UnityVersion
+    public string UnityVersion
     {
         get
         {

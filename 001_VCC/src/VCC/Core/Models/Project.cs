@@ -17,7 +17,7 @@ namespace VRC.CreatorCompanion.Core.Models
         {
             Path = path;
             Name = System.IO.Path.GetFileName(path.TrimEnd('/', '\\'));
-            UnityVersion = ReadUnityVersion(path);
+            UnityVersion = new UnityProject(path).UnityVersion;
             LastModified = DateTime.Now;
         }
 
@@ -40,7 +40,7 @@ namespace VRC.CreatorCompanion.Core.Models
         {
             Path = project.Path;
             Name = System.IO.Path.GetFileName(project.Path.TrimEnd('/', '\\'));
-            UnityVersion = ReadUnityVersion(project.Path);
+            UnityVersion = project.UnityVersion;
             VCCDatabase.Instance.ProjectsCollection.Update(this);
         }
 
@@ -53,15 +53,6 @@ namespace VRC.CreatorCompanion.Core.Models
         public void CheckInstalledUnityVersion(List<UnityVersion> unityVersions)
         {
             UnityVersionInstalled = unityVersions.Any(v => v.Version == UnityVersion);
-        }
-
-        // m_EditorVersion in ProjectSettings/ProjectVersion.txt, "" when there is none
-        public static string ReadUnityVersion(string projectPath)
-        {
-            var versionFile = System.IO.Path.Combine(projectPath, "ProjectSettings", "ProjectVersion.txt");
-            if (!File.Exists(versionFile)) return "";
-            var line = File.ReadLines(versionFile).FirstOrDefault(l => l.StartsWith("m_EditorVersion:"));
-            return line?.Substring("m_EditorVersion:".Length).Trim() ?? "";
         }
 
         public static explicit operator UnityProject(Project project) => new UnityProject(project.Path);
