@@ -24,16 +24,15 @@ public static class Templates
             .SelectMany(Directory.GetDirectories).Where(dir => File.Exists(Path.Combine(dir, ManifestFileName))).ToList();
 
     public static List<Manifest?> GetManifestsForTemplates(List<string> templatePaths) =>
-        templatePaths.Select(dir => File.Exists(Path.Combine(dir, ManifestFileName)) ? GetManifestInDir(dir) : null).ToList();
+        templatePaths.Select(ManifestOrNull).ToList();
 
     public static Manifest GetManifestInDir(string templateDir) =>
         JsonConvert.DeserializeObject<Manifest>(File.ReadAllText(Path.Combine(templateDir, ManifestFileName)))!;
 
-    public static Manifest? GetManifestByName(string templateName)
-    {
-        var dir = Path.Combine(OfficialTemplatePath, templateName);
-        return File.Exists(Path.Combine(dir, ManifestFileName)) ? GetManifestInDir(dir) : null;
-    }
+    public static Manifest? GetManifestByName(string templateName) => ManifestOrNull(Path.Combine(OfficialTemplatePath, templateName));
+
+    private static Manifest? ManifestOrNull(string templateDir) =>
+        File.Exists(Path.Combine(templateDir, ManifestFileName)) ? GetManifestInDir(templateDir) : null;
 
     // copies the template's project (without its template manifest), then installs the packages its vpm-manifest.json locks
     public static Task<bool> CreateProjectFromTemplate(string projectPath, string templatePath)

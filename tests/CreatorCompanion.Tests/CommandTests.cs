@@ -1,3 +1,4 @@
+using static CreatorCompanion.Tests.TestApp;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -6,7 +7,6 @@ namespace CreatorCompanion.Tests;
 // Each test starts its own program: a second one started beside it would hand over to the running instance
 public class CommandTests
 {
-    private static bool Ok(JsonElement answer) => answer.GetProperty("success").GetBoolean();
     private static string Text(JsonElement answer) => answer.GetProperty("data").ToString();
 
     [Fact]

@@ -59,10 +59,7 @@ public class InstanceTests
     [Fact]
     public void SavedWindowGeometryIsUsedAtTheNextStartNeverBelowTheMinimum()
     {
-        var home = Directory.CreateTempSubdirectory("vcc-test-").FullName;
-        var settingsPath = Path.Combine(home, ".local", "share", "WeldaRiaCreatorCompanion", "settings.json");
-        Directory.CreateDirectory(Path.GetDirectoryName(settingsPath)!);
-        File.WriteAllText(settingsPath, """{ "windowSizeData": { "x": 30, "y": 40, "width": 500, "height": 700 } }""");
+        var home = TestApp.HomeWithDataFile("settings.json", """{ "windowSizeData": { "x": 30, "y": 40, "width": 500, "height": 700 } }""");
         using var app = new TestApp(home);
         (int, int, int, int) Saved()
         {

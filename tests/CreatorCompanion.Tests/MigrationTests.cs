@@ -1,3 +1,4 @@
+using static CreatorCompanion.Tests.TestApp;
 using System.Diagnostics;
 using System.Text.Json;
 
@@ -33,8 +34,6 @@ public sealed class MigrationFixture : IDisposable
 public class MigrationTests(MigrationFixture fixture) : IClassFixture<MigrationFixture>
 {
     TestApp App => fixture.App;
-
-    static bool Ok(JsonElement answer) => answer.GetProperty("success").GetBoolean();
 
     (string path, string id) NewProject(string name, string unity = "2022.3.22f1")
     {

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using static CreatorCompanion.Tests.TestApp;
 using static CreatorCompanion.Tests.RepoTests;
 
 namespace CreatorCompanion.Tests;

@@ -1,3 +1,4 @@
+using static CreatorCompanion.Tests.TestApp;
 using System.IO.Compression;
 using System.Text.Json;
 
@@ -46,7 +47,6 @@ public class ProjectTests(ProjectsApp fixture) : IClassFixture<ProjectsApp>
 {
     private readonly TestApp _app = fixture.App;
 
-    private static bool Ok(JsonElement answer) => answer.GetProperty("success").GetBoolean();
     private static string Text(JsonElement answer) => answer.GetProperty("data").ToString();
     private JsonElement ByPath(string path) => _app.Get("projects/project?path=" + Uri.EscapeDataString(path));
 

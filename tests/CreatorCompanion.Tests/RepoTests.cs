@@ -1,3 +1,4 @@
+using static CreatorCompanion.Tests.TestApp;
 using System.Text.Json;
 
 namespace CreatorCompanion.Tests;
@@ -6,8 +7,6 @@ namespace CreatorCompanion.Tests;
 public class RepoTests
 {
     const string Community = "http://localhost:8765/community.json", CommunityId = "com.weldaria.vpm-repos.community";
-
-    internal static bool Ok(JsonElement answer) => answer.GetProperty("success").GetBoolean();
 
     // "name@version" of each package of an answer (or of a list of packages)
     internal static List<string> Names(JsonElement answer) =>

@@ -20,10 +20,7 @@ public class StartTests
     [Fact]
     public void UnreadableSettingsShowTheSettingsErrorPage()
     {
-        var home = Directory.CreateTempSubdirectory("vcc-test-").FullName;
-        var dataFolder = Path.Combine(home, ".local", "share", "WeldaRiaCreatorCompanion");
-        Directory.CreateDirectory(dataFolder);
-        File.WriteAllText(Path.Combine(dataFolder, "settings.json"), "{ not json");
+        var home = TestApp.HomeWithDataFile("settings.json", "{ not json");
         using var app = new TestApp(home);
         Assert.EndsWith("/error/settingsError", app.ShownUrl);
         Assert.Contains("settingsError", TestApp.GetPage(app.ShownUrl));
@@ -33,13 +30,10 @@ public class StartTests
     [Fact]
     public void CorruptDatabaseEndsInTheCrashPageWithTheLog()
     {
-        var home = Directory.CreateTempSubdirectory("vcc-test-").FullName;
-        var dataFolder = Path.Combine(home, ".local", "share", "WeldaRiaCreatorCompanion");
-        Directory.CreateDirectory(dataFolder);
-        File.WriteAllBytes(Path.Combine(dataFolder, "vcc.liteDb"), Enumerable.Repeat((byte)0x5A, 16384).ToArray());
+        var home = TestApp.HomeWithDataFile("vcc.liteDb", new string('Z', 16384));
         using var app = new TestApp(home);
         var page = File.ReadAllText(app.ShownUrl);
-        Assert.Contains(Path.Combine(dataFolder, "Logs"), page);
+        Assert.Contains(Path.Combine(app.DataFolder, "Logs"), page);
         Assert.Contains("[ERR] Creator Companion crashed", page);
         Directory.Delete(home, true);
     }

@@ -104,9 +104,22 @@ public sealed class TestApp : IDisposable
         return JsonDocument.Parse(response.Content.ReadAsStringAsync().Result).RootElement;
     }
 
+    /// <summary>Whether an answer says success.</summary>
+    public static bool Ok(JsonElement answer) => answer.GetProperty("success").GetBoolean();
+
     public JsonElement Get(string path) => Call(HttpMethod.Get, path);
     public JsonElement Post(string path, object? body = null) => Call(HttpMethod.Post, path, body);
     public JsonElement Delete(string path, object? body = null) => Call(HttpMethod.Delete, path, body);
+
+    /// <summary>A temporary home whose data folder holds one file, for a start that reads it.</summary>
+    public static string HomeWithDataFile(string fileName, string content)
+    {
+        var home = Directory.CreateTempSubdirectory("vcc-test-").FullName;
+        var file = Path.Combine(home, ".local", "share", "WeldaRiaCreatorCompanion", fileName);
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, content);
+        return home;
+    }
 
     /// <summary>Makes the plainest Unity project folder (Assets/, ProjectSettings/ProjectVersion.txt).</summary>
     public static string MakeUnityProject(string path, string unityVersion = "2022.3.22f1")

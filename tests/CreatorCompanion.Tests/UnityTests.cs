@@ -1,3 +1,4 @@
+using static CreatorCompanion.Tests.TestApp;
 using System.Diagnostics;
 using System.Text.Json;
 
@@ -20,8 +21,6 @@ public sealed class UnityTests : IDisposable
         Assert.True(Ok(_app.Post("settings/pathToUnityHub", new { pathToUnityHub = hub })));
         Assert.True(_app.Get("info/unityHubExists").GetProperty("data").GetBoolean());
     }
-
-    private static bool Ok(JsonElement answer) => answer.GetProperty("success").GetBoolean();
 
     private string Editor(string version) => Path.Combine(_hubFolder, "Editor", version, "Editor", "Unity");
 

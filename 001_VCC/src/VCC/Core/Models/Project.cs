@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using LiteDB;
 using VRC.PackageManagement.Core.Types;
@@ -15,9 +14,7 @@ namespace VRC.CreatorCompanion.Core.Models
 
         public Project(string path)
         {
-            Path = path;
-            Name = System.IO.Path.GetFileName(path.TrimEnd('/', '\\'));
-            UnityVersion = new UnityProject(path).UnityVersion;
+            ReadFolder(new UnityProject(path));
             LastModified = DateTime.Now;
         }
 
@@ -38,10 +35,15 @@ namespace VRC.CreatorCompanion.Core.Models
 
         public void UpdateFromUnityProject(UnityProject project)
         {
+            ReadFolder(project);
+            VCCDatabase.Instance.ProjectsCollection.Update(this);
+        }
+
+        private void ReadFolder(UnityProject project)
+        {
             Path = project.Path;
             Name = System.IO.Path.GetFileName(project.Path.TrimEnd('/', '\\'));
             UnityVersion = project.UnityVersion;
-            VCCDatabase.Instance.ProjectsCollection.Update(this);
         }
 
         public void UpdateLastModified()
