@@ -76,14 +76,15 @@ public sealed class UnityTests : IDisposable
     }
 
     [Fact]
-    public void RefreshAsksTheHubAndKeepsNoEditorWithoutAVersion()
+    public void RefreshAsksTheHubAndKeepsEditorsWhoseVersionCannotBeRead()
     {
         _app.Post("commands/installUnity", new { version = "2019.4.31f1", changeset = "" });
         Assert.True(Ok(_app.Post("unityEditors", new { unityPath = Editor("2019.4.31f1"), unityVersion = "2019.4.31f1" })));
-        Assert.Equal(0, _app.Post("unityEditors/refresh").GetProperty("data").GetArrayLength());
+        // on Linux no version can be read from an editor: it stays, with the version it was added with
+        Assert.Equal("2019.4.31f1", _app.Post("unityEditors/refresh").GetProperty("data").EnumerateArray().Single().GetProperty("Version").GetString());
         Assert.Contains("Loaded 1 editors from Unity Hub", File.ReadAllText(Path.Combine(_app.DataFolder, "Logs", "vcc.log")));
         Assert.False(_app.Get("unityEditors/hasRecommendedEditor").GetProperty("data").GetBoolean());
-        Assert.Equal(0, _app.Get("unityEditors?forceRefresh=true").GetProperty("data").GetArrayLength());
+        Assert.Equal(1, _app.Get("unityEditors?forceRefresh=true").GetProperty("data").GetArrayLength());
     }
 
     [Fact]

@@ -413,6 +413,10 @@ namespace VRC.CreatorCompanion.Core
                 return false;
             }
 
+            // Linux reads no version from an editor: use the one it was added with
+            if (string.IsNullOrWhiteSpace(version))
+                version = VCCDatabase.Instance.UnityVersionCollection.FindOne(v => v.Path == path)?.Version;
+
             if (string.IsNullOrWhiteSpace(version))
             {
                 VRCLibLogger.LogVerbose("Version is empty for " + path);

@@ -33,7 +33,7 @@ public class ApiServer
 
     public static JsonSerializerOptions JsonOptions;
 
-    private static ReaderWriterLock WSLock = new ReaderWriterLock();
+    private static SemaphoreSlim WSLock = new SemaphoreSlim(1, 1);
     private static int WS_LOCK_TIMEOUT = 10000; // 10 seconds in milliseconds
     private const int FORCE_CLOSE_TIMEOUT = 3000; // 3 seconds in milliseconds
 
@@ -76,9 +76,11 @@ public class ApiServer
 
         var sendBuffer = new ArraySegment<byte>(Encoding.UTF8.GetBytes(messageArray));
 
+        var locked = false;
         try
         {
-            WSLock.AcquireWriterLock(WS_LOCK_TIMEOUT);
+            if (!(locked = await WSLock.WaitAsync(WS_LOCK_TIMEOUT)))
+                throw new TimeoutException($"Timed out after {WS_LOCK_TIMEOUT} ms waiting to send");
 
             foreach (WebSocket socket in ConnectedClients.ToArray())
             {
@@ -94,7 +96,7 @@ public class ApiServer
         }
         finally
         {
-            WSLock.ReleaseLock();
+            if (locked) WSLock.Release();
         }
     }
 
@@ -113,9 +115,11 @@ public class ApiServer
                 });
         }
         var sendBuffer = new ArraySegment<byte>(Encoding.UTF8.GetBytes(data));
+        var locked = false;
         try
         {
-            WSLock.AcquireWriterLock(WS_LOCK_TIMEOUT);
+            if (!(locked = await WSLock.WaitAsync(WS_LOCK_TIMEOUT)))
+                throw new TimeoutException($"Timed out after {WS_LOCK_TIMEOUT} ms waiting to send");
             await client.SendAsync(sendBuffer, WebSocketMessageType.Text, true, Token);
         }
         catch (Exception ex)
@@ -124,7 +128,7 @@ public class ApiServer
         }
         finally
         {
-            WSLock.ReleaseLock();
+            if (locked) WSLock.Release();
         }
     }
 

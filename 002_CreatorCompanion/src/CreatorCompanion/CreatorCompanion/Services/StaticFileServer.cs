@@ -37,7 +37,13 @@ public class StaticFileServer : IHostedService
         }
         finally
         {
-            await _listeningTask.WaitAsync(TimeSpan.FromSeconds(10), cancellationToken);
+            try
+            {
+                await _listeningTask.WaitAsync(TimeSpan.FromSeconds(10), cancellationToken);
+            }
+            catch (OperationCanceledException) when (_listeningTask.IsCanceled)
+            {
+            }
         }
     }
 
@@ -47,72 +53,85 @@ public class StaticFileServer : IHostedService
         {
             var context = await Listener.GetContextAsync().WaitAsync(token);
 
-            if (!context.Request.IsLocal)
+            try
             {
-                await context.Response.OutputStream.FlushAsync(token);
-                context.Response.Close();
-
-                continue;
-            }
-
-            if (context.Request.Url is null)
-            {
-                await context.Response.OutputStream.FlushAsync(token);
-                context.Response.Close();
-
-                continue;
-            }
-
-            var requestPath = context.Request.Url.AbsolutePath;
-            var requestExtension = Path.GetExtension(requestPath);
-            var handleApiUrl = false;
-
-            if (string.IsNullOrWhiteSpace(requestExtension))
-            {
-                requestPath = "/index.html";
-                requestExtension = ".html";
-                handleApiUrl = true;
-            }
-
-            var requestFile = Path.Combine(WebAssetsRoot, requestPath[1..]);
-
-            await using (var targetFile = GetRequestedWebAppFile(requestFile))
-            {
-                if (!MimeMapping.ContainsKey(requestExtension))
+                if (!context.Request.IsLocal)
                 {
-                    context.Response.StatusCode = 400;
-                    await context.Response.OutputStream.FlushAsync(Token);
+                    await context.Response.OutputStream.FlushAsync(token);
                     context.Response.Close();
 
                     continue;
                 }
 
-                context.Response.ContentType = MimeMapping[requestExtension];
-                context.Response.StatusCode = 200;
-
-                if (handleApiUrl)
+                if (context.Request.Url is null)
                 {
-                    using var sr = new StreamReader(targetFile);
-                    var localUrl = await sr.ReadToEndAsync();
-                    localUrl = localUrl.Replace("{{API_URL}}", $"localhost:{Program.ApiServerPort}");
+                    await context.Response.OutputStream.FlushAsync(token);
+                    context.Response.Close();
 
-                    var bytes = System.Text.Encoding.UTF8.GetBytes(localUrl);
-                    context.Response.ContentLength64 = bytes.Length;
-                    await context.Response.OutputStream.WriteAsync(bytes, Token);
+                    continue;
                 }
-                else
+
+                var requestPath = context.Request.Url.AbsolutePath;
+                var requestExtension = Path.GetExtension(requestPath);
+                var handleApiUrl = false;
+
+                if (string.IsNullOrWhiteSpace(requestExtension))
                 {
-                    context.Response.ContentLength64 = targetFile.Length;
-                    await targetFile.CopyToAsync(context.Response.OutputStream, Token);
+                    requestPath = "/index.html";
+                    requestExtension = ".html";
+                    handleApiUrl = true;
                 }
+
+                var requestFile = Path.Combine(WebAssetsRoot, requestPath[1..]);
+
+                await using (var targetFile = GetRequestedWebAppFile(requestFile))
+                {
+                    if (!MimeMapping.ContainsKey(requestExtension))
+                    {
+                        context.Response.StatusCode = 400;
+                        await context.Response.OutputStream.FlushAsync(Token);
+                        context.Response.Close();
+
+                        continue;
+                    }
+
+                    context.Response.ContentType = MimeMapping[requestExtension];
+                    context.Response.StatusCode = 200;
+
+                    if (handleApiUrl)
+                    {
+                        using var sr = new StreamReader(targetFile);
+                        var localUrl = await sr.ReadToEndAsync();
+                        localUrl = localUrl.Replace("{{API_URL}}", $"localhost:{Program.ApiServerPort}");
+
+                        var bytes = System.Text.Encoding.UTF8.GetBytes(localUrl);
+                        context.Response.ContentLength64 = bytes.Length;
+                        await context.Response.OutputStream.WriteAsync(bytes, Token);
+                    }
+                    else
+                    {
+                        context.Response.ContentLength64 = targetFile.Length;
+                        await targetFile.CopyToAsync(context.Response.OutputStream, Token);
+                    }
+                }
+
+                await context.Response.OutputStream.FlushAsync(Token);
+                context.Response.Close();
             }
-
-            await context.Response.OutputStream.FlushAsync(Token);
-            context.Response.Close();
+            catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException)
+            {
+                context.Response.StatusCode = 404;
+                context.Response.Close();
+            }
+            catch (Exception e) when (e is not OperationCanceledException)
+            {
+                context.Response.Abort();
+            }
         }
     }
 
-    private static FileStream GetRequestedWebAppFile(string path) => File.OpenRead(path);
+    private static FileStream GetRequestedWebAppFile(string path) =>
+        Path.GetFullPath(path).StartsWith(WebAssetsRoot + Path.DirectorySeparatorChar) ? File.OpenRead(path) : throw new FileNotFoundException("Not in the web app folder", path);
     private readonly HttpListener Listener;
     private readonly CancellationToken Token;
     private readonly CancellationTokenSource TokenSource;

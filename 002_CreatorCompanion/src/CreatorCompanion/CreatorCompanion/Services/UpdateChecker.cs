@@ -15,7 +15,7 @@ public class UpdateChecker : IHostedService
 
     public static async Task CheckForUpdates(CancellationToken token)
     {
-        await Task.Delay(UPDATE_CHECK_INITIAL_DELAY, token);
+        await Task.Delay(UPDATE_CHECK_INITIAL_DELAY, token).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
 
         while (!token.IsCancellationRequested)
         {
@@ -36,7 +36,7 @@ public class UpdateChecker : IHostedService
                 messageType = "updateAvailable",
                 data = updateInfo
             });
-            await Task.Delay(UPDATE_CHECK_DELAY_MS, token);
+            await Task.Delay(UPDATE_CHECK_DELAY_MS, token).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
         }
     }
 
