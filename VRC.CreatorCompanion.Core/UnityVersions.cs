@@ -38,12 +38,12 @@ namespace VRC.CreatorCompanion.Core
             settings.unityEditors = new List<string>();
 
             if (!string.IsNullOrWhiteSpace(settings.pathToUnityExe) &&
-                UnityEditorList.TryGetVersionFromPath(settings.pathToUnityExe, out var _version))
+                UnityEditorList.TryGetVersionFromPath(settings.pathToUnityExe, out var unityExeVersion))
             {
                 try
                 {
                     // Try to add the pathToUnityExe as the preferred editor for it's (major) version
-                    if (PackageManagement.Core.Utilities.TryGetMajorUnityVersion(_version, out int major))
+                    if (PackageManagement.Core.Utilities.TryGetMajorUnityVersion(unityExeVersion, out int major))
                     {
                         settings.preferredUnityEditors.Add(major.ToString(), settings.pathToUnityExe);
                         settings.pathToUnityExe = "";
@@ -69,12 +69,12 @@ namespace VRC.CreatorCompanion.Core
             }
 
             // Add preferred editors for the database editors in case the user doesn't have one for a supported version's major version
-            foreach (string supprotedVersion in UnityEditorList.SupportedUnityVersions)
+            foreach (string supportedVersion in UnityEditorList.SupportedUnityVersions)
             {
-                var unityVersion = VCCDatabase.Instance.UnityVersionCollection.FindOne(v => v.Version == supprotedVersion);
+                var unityVersion = VCCDatabase.Instance.UnityVersionCollection.FindOne(v => v.Version == supportedVersion);
                 if (unityVersion != null)
                 {
-                    if (PackageManagement.Core.Utilities.TryGetMajorUnityVersion(supprotedVersion, out int major) && !settings.preferredUnityEditors.ContainsKey(major.ToString()))
+                    if (PackageManagement.Core.Utilities.TryGetMajorUnityVersion(supportedVersion, out int major) && !settings.preferredUnityEditors.ContainsKey(major.ToString()))
                     {
                         settings.preferredUnityEditors.Add(major.ToString(), unityVersion.Path);
                     }
