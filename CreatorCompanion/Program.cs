@@ -19,10 +19,8 @@ using VRC.CreatorCompanion.Core;
 using VRC.CreatorCompanion.Core.Models;
 using VRC.PackageManagement.Core;
 using CancellationTokenSource = System.Threading.CancellationTokenSource;
-using Debouncer = System.Threading.Timer;
 using HostApplicationBuilder = Microsoft.Extensions.Hosting.HostApplicationBuilder;
 using IHost = Microsoft.Extensions.Hosting.IHost;
-using Timer = System.Timers.Timer;
 using VRC.PackageManagement;
 
 using static VRC.CreatorCompanion.Core.Utilities;
@@ -462,10 +460,9 @@ public abstract class Program
 
                         // If it's been less than 1 second since we launched, check if we're deep linking. if we are, send the link to the other VCC instance and close this one
                         // Also if the port is 5477 (the default API port), check if we're deep linking and close
-                        if ((!((DateTime.Now - _launchTime).TotalSeconds < 1)) && port != InitialApiServerPort)
-                        
+                        if ((DateTime.Now - _launchTime).TotalSeconds >= 1 && port != InitialApiServerPort)
                             continue;
-                        
+
                         CheckIfDeepLinking(port);
                         VRCLibLogger.LogVerbose("VCC is already open, closing this instance");
                         Environment.Exit(0);
@@ -594,7 +591,7 @@ public abstract class Program
     {
         while (_isResizing)
         {
-            if (GetAsyncKeyState(1) == (ushort)0)
+            if (GetAsyncKeyState(1) == 0)
             {
                 _isResizing = false;
                 EnsureMinimumWindowSize();
@@ -649,13 +646,13 @@ public abstract class Program
     {
         var bundledTemplates = Directory.GetDirectories(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates"));
         var templateNames = bundledTemplates.Select(t => Path.GetFileName(t)).ToArray();
-        var otfTemplates = Directory.Exists(Templates.OfficialTemplatePath) ? Directory.GetDirectories(Templates.OfficialTemplatePath) : Array.Empty<string>();
-        var otfTemplateNames = otfTemplates.Select(t => Path.GetFileName(t)).ToArray();
+        var officialTemplates = Directory.Exists(Templates.OfficialTemplatePath) ? Directory.GetDirectories(Templates.OfficialTemplatePath) : Array.Empty<string>();
+        var officialTemplateNames = officialTemplates.Select(t => Path.GetFileName(t)).ToArray();
 
         for (var i = 0; i < bundledTemplates.Length; i++)
         {
             var templatePath = bundledTemplates[i];
-            if (Array.IndexOf(otfTemplateNames, templateNames[i]) == -1)
+            if (Array.IndexOf(officialTemplateNames, templateNames[i]) == -1)
             {
                 VRCLibLogger.LogInfo($"Copying new bundled template {templateNames[i]}");
                 DirectoryCopy(templatePath, templateNames[i]);
@@ -663,15 +660,15 @@ public abstract class Program
             else
             {
                 var bundledTemplateManifest = Templates.GetManifestInDir(templatePath);
-                var otfTemplateManifest = Templates.GetManifestByName(templateNames[i]);
-                if (otfTemplateManifest == null)
+                var officialTemplateManifest = Templates.GetManifestByName(templateNames[i]);
+                if (officialTemplateManifest == null)
                 {
                     VRCLibLogger.LogInfo($"Copying new bundled template {templateNames[i]}");
                     DirectoryCopy(templatePath, templateNames[i], true);
                 }
                 else
                 {
-                    if (SemanticVersioning.Version.Parse(bundledTemplateManifest.version) > SemanticVersioning.Version.Parse(otfTemplateManifest.version))
+                    if (SemanticVersioning.Version.Parse(bundledTemplateManifest.version) > SemanticVersioning.Version.Parse(officialTemplateManifest.version))
                     {
                         VRCLibLogger.LogInfo($"Updating bundled template {templateNames[i]} to {bundledTemplateManifest.version}");
                         DirectoryCopy(templatePath, templateNames[i], true);

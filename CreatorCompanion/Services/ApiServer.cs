@@ -69,12 +69,9 @@ public class ApiServer
 
     public async Task SendWSMessage(WSMessage message)
     {
-        var messageArray = JsonSerializer.Serialize(message,
-                new JsonSerializerOptions
-                {
-                });
+        var messageJson = JsonSerializer.Serialize(message);
 
-        var sendBuffer = new ArraySegment<byte>(Encoding.UTF8.GetBytes(messageArray));
+        var sendBuffer = new ArraySegment<byte>(Encoding.UTF8.GetBytes(messageJson));
 
         var locked = false;
         try
@@ -109,10 +106,7 @@ public class ApiServer
         }
         else
         {
-            data = JsonSerializer.Serialize(message,
-                new JsonSerializerOptions
-                {
-                });
+            data = JsonSerializer.Serialize(message);
         }
         var sendBuffer = new ArraySegment<byte>(Encoding.UTF8.GetBytes(data));
         var locked = false;
@@ -179,9 +173,9 @@ public class ApiServer
         try
         {
             // Accept the WebSocket connection
-            var context2 = await context.AcceptWebSocketAsync(null);
+            var webSocketContext = await context.AcceptWebSocketAsync(null);
 
-            var socket = context2.WebSocket;
+            var socket = webSocketContext.WebSocket;
             ConnectedClients.Add(socket);
 
             // Send an initial message to signal connection has been established
@@ -222,7 +216,7 @@ public class ApiServer
                         var projectFullName = receivedMessage.data.ToString();
                         if (projectFullName != null && !connectedProjects.ContainsKey(socket))
                         {
-                            if ((connectedProjects.ContainsValue(projectFullName)))
+                            if (connectedProjects.ContainsValue(projectFullName))
                             {
                                 var staleSocket = connectedProjects.FindFirstKeyByValue(projectFullName);
                                 if (staleSocket != null)
@@ -356,9 +350,7 @@ public class ApiServer
 
             try
             {
-                var combinedToken = timeoutTokenSource.Token;
-
-                combinedToken.ThrowIfCancellationRequested();
+                timeoutTokenSource.Token.ThrowIfCancellationRequested();
                 // Run handler with timeout
                 await Task.Run(async () =>
                 {

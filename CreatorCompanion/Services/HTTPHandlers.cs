@@ -34,7 +34,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Serilog.Events;
 using Helpers = VCCApp.Extensions.Helpers;
-using Helpers1 = VCCApp.Extensions.Helpers;
 
 namespace VCCApp.Services;
 
@@ -323,12 +322,12 @@ public class HTTPHandlers
                 await Program.ApiServer.SendWSMessage(errorMessage);
                 return;
             }
-            var message2 = new WSMessage
+            var launchedMessage = new WSMessage
             {
                 messageType = "updateStatus",
                 data = new ApiResult { success = true, data = "Updater launched, closing the VCC" }
             };
-            await Program.ApiServer.SendWSMessage(message2);
+            await Program.ApiServer.SendWSMessage(launchedMessage);
             Program.MainWindow.Close();
         });
         return new ApiResult { success = true, data = new { status = "updating", message = "Starting the update" } };
@@ -350,7 +349,7 @@ public class HTTPHandlers
     [ApiHandler("/info/version")]
     private static Task<IApiResponse> HandleGetVersionInfo(HttpListenerRequest request)
     {
-        BuildInfo? data = Helpers1.GetBuildInfo();
+        BuildInfo? data = Helpers.GetBuildInfo();
         if (data is null)
             return Task.FromResult<IApiResponse>(new ApiError { success = false, error = "Failed to get build info", data = "Something went wrong when trying to load build information" });
         return Task.FromResult<IApiResponse>(new ApiResult { success = true, data = data });
@@ -1253,7 +1252,7 @@ public class HTTPHandlers
             }
 
 
-            List<VRC.PackageManagement.Core.Types.Packages.IVRCPackage> projectPackages = project.VPMProvider.GetAll();
+            List<IVRCPackage> projectPackages = project.VPMProvider.GetAll();
             List<UnityVersion> unityVersions = VCCDatabase.Instance.UnityVersionCollection.FindAll().ToList();
 
             dbProject.UpdateFromUnityProject(project);
@@ -1269,7 +1268,7 @@ public class HTTPHandlers
     }
 
     // Filter out legacy packages from the packages list that are listed in the legacyPackages field of the installed manifest
-    private static List<VRC.PackageManagement.Core.Types.Packages.IVRCPackage> FilterLegacyPackages(Project? dbProject, List<VRC.PackageManagement.Core.Types.Packages.IVRCPackage> packages)
+    private static List<IVRCPackage> FilterLegacyPackages(Project? dbProject, List<IVRCPackage> packages)
     {
         if (dbProject is null)
         {
@@ -1301,9 +1300,9 @@ public class HTTPHandlers
     [ApiHandler("/packages/official")]
     private static Task<IApiResponse> HandleGetOfficialPackages(HttpListenerRequest request)
     {
-        if (Repos.Official is VPMPackageProvider)
+        if (Repos.Official is VPMPackageProvider officialRepo)
         {
-            ((VPMPackageProvider)Repos.Official).Refresh();
+            officialRepo.Refresh();
         }
         var data = Repos.Official.GetAll();
         var projectId = request.QueryString.Get("id");
@@ -1319,9 +1318,9 @@ public class HTTPHandlers
     [ApiHandler("/packages/curated")]
     private static Task<IApiResponse> HandleGetCuratedPackages(HttpListenerRequest request)
     {
-        if (Repos.Curated is VPMPackageProvider)
+        if (Repos.Curated is VPMPackageProvider curatedRepo)
         {
-            ((VPMPackageProvider)Repos.Curated).Refresh();
+            curatedRepo.Refresh();
         }
         var data = Repos.Curated.GetAll();
         var projectId = request.QueryString.Get("id");
@@ -1339,7 +1338,7 @@ public class HTTPHandlers
     {
         // Get all local packages from the user repos that are of type LocalFolderPackageProvider
         var repos = Repos.User.ToList();
-        List<VRC.PackageManagement.Core.Types.Packages.IVRCPackage> data = new();
+        List<IVRCPackage> data = new();
         foreach (var repo in repos)
         {
             if (repo is LocalFolderPackageProvider)
@@ -1360,13 +1359,13 @@ public class HTTPHandlers
     [ApiHandler("/packages/repos")]
     private static Task<IApiResponse> HandleGetPackageRepos(HttpListenerRequest request)
     {
-        List<VRC.PackageManagement.Core.Types.Providers.IVRCPackageProvider> repos = Repos.User.ToList();
-        List<VRC.PackageManagement.Core.Types.Packages.VRCRepoList> data = new();
-        foreach (VRC.PackageManagement.Core.Types.Providers.IVRCPackageProvider repo in repos)
+        List<IVRCPackageProvider> repos = Repos.User.ToList();
+        List<VRCRepoList> data = new();
+        foreach (IVRCPackageProvider repo in repos)
         {
-            if (repo is VPMPackageProvider)
+            if (repo is VPMPackageProvider vpmRepo)
             {
-                data.Add(((VPMPackageProvider)repo).Repo);
+                data.Add(vpmRepo.Repo);
             }
         }
         return Task.FromResult<IApiResponse>(new ApiResult { success = true, data = data });
@@ -1479,7 +1478,7 @@ public class HTTPHandlers
             string[] repoIdsList = repoIds.Split(',');
             repoIdList.AddRange(repoIdsList);
         }
-        List<VRC.PackageManagement.Core.Types.Packages.IVRCPackage> data = new();
+        List<IVRCPackage> data = new();
         foreach (var repoIdToCheck in repoIdList)
         {
             VPMPackageProvider? repo = Repos.GetRepo(repoIdToCheck);
@@ -1548,9 +1547,9 @@ public class HTTPHandlers
 
             VRCLibLogger.LogInfo("Added package " + body.packageId + " to project " + dbProject.Path);
 
-            var isParseFromOfficialRepo = Repos.Official.HasPackage(body.packageId);
-            var isParseFromCuratedRepo = Repos.Curated.HasPackage(body.packageId);
-            if (isParseFromOfficialRepo || isParseFromCuratedRepo || Settings.Load().trackCommunityRepos)
+            var isPackageFromOfficialRepo = Repos.Official.HasPackage(body.packageId);
+            var isPackageFromCuratedRepo = Repos.Curated.HasPackage(body.packageId);
+            if (isPackageFromOfficialRepo || isPackageFromCuratedRepo || Settings.Load().trackCommunityRepos)
             {
                 Amplitude.Send("VCC_AddPackage", new Dictionary<string, object>
                 {
@@ -2062,17 +2061,17 @@ public class HTTPHandlers
                 await Program.ApiServer.SendWSMessage(migratedMessage);
                 return;
             }
-            ApiError failedMessage2 = new()
+            ApiError migrationFailedMessage = new()
             {
                 error = "Failed to migrate a project",
                 data = new Dictionary<string, string> { { "status", "failed" }, { "message", "Project migration failed, check the logs for more information" } }
             };
-            WSMessage failedMessageObject2 = new()
+            WSMessage migrationFailedMessageObject = new()
             {
                 messageType = "migrateProject",
-                data = failedMessage2
+                data = migrationFailedMessage
             };
-            await Program.ApiServer.SendWSMessage(failedMessageObject2);
+            await Program.ApiServer.SendWSMessage(migrationFailedMessageObject);
         });
         Dictionary<string, string> response = new() { { "status", "migrating" }, { "message", "Project migration started" } };
         return new ApiResult { success = true, data = response };
@@ -2289,12 +2288,12 @@ public class HTTPHandlers
                         {"error", errorMessage},
                     }
                 };
-                WSMessage progressMessageObject2 = new()
+                WSMessage failureMessageObject = new()
                 {
                     messageType = "unityInstallStatus",
                     data = message,
                 };
-                await Program.ApiServer.SendWSMessage(progressMessageObject2);
+                await Program.ApiServer.SendWSMessage(failureMessageObject);
             }
             if (statusMessage == "" && progressMessage == 0 && messageMessage == "") return;
             if (statusMessage != "failure")
@@ -2309,12 +2308,12 @@ public class HTTPHandlers
                         {"message", messageMessage},
                     }
                 };
-                var progressMessageObject2 = new WSMessage()
+                var statusMessageObject = new WSMessage()
                 {
                     messageType = "unityInstallStatus",
                     data = message,
                 };
-                await Program.ApiServer.SendWSMessage(progressMessageObject2);
+                await Program.ApiServer.SendWSMessage(statusMessageObject);
             }
         });
         if (result)
@@ -2331,7 +2330,7 @@ public class HTTPHandlers
                         {"message", "Unity successfully installed"},
                     }
                 };
-                var progressMessageObject2 = new WSMessage()
+                var successMessageObject = new WSMessage()
                 {
                     messageType = "unityInstallStatus",
                     data = message,
@@ -2350,7 +2349,7 @@ public class HTTPHandlers
                     }
                     settings.Save();
                 }
-                await Program.ApiServer.SendWSMessage(progressMessageObject2);
+                await Program.ApiServer.SendWSMessage(successMessageObject);
             }
         }
         else

@@ -101,10 +101,10 @@ public class StaticFileServer : IHostedService
                     if (handleApiUrl)
                     {
                         using var sr = new StreamReader(targetFile);
-                        var localUrl = await sr.ReadToEndAsync();
-                        localUrl = localUrl.Replace("{{API_URL}}", $"localhost:{Program.ApiServerPort}");
+                        var page = await sr.ReadToEndAsync();
+                        page = page.Replace("{{API_URL}}", $"localhost:{Program.ApiServerPort}");
 
-                        var bytes = System.Text.Encoding.UTF8.GetBytes(localUrl);
+                        var bytes = System.Text.Encoding.UTF8.GetBytes(page);
                         context.Response.ContentLength64 = bytes.Length;
                         await context.Response.OutputStream.WriteAsync(bytes, Token);
                     }

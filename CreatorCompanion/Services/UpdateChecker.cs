@@ -47,8 +47,7 @@ public class UpdateChecker : IHostedService
 
     public Task StartAsync(CancellationToken cancellationToken)
     {
-        var ct = CancellationTokenSource.Token;
-        _checkingTask = CheckForUpdates(ct);
+        _checkingTask = CheckForUpdates(CancellationTokenSource.Token);
 
         if (_checkingTask.IsCompleted)
             return _checkingTask;
