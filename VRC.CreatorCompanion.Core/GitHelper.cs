@@ -311,9 +311,9 @@ namespace VRC.CreatorCompanion.Core
 
         private static string GetCachedJson(string url)
         {
-            if (Lookup.entries.TryGetValue(url, out var lookup) &&
-                (DateTime.Now - lookup.lastUpdate) < MAX_GITHUB_LOOKUP_AGE)
-                return lookup.content;
+            if (Lookup.entries.TryGetValue(url, out var cached) &&
+                (DateTime.Now - cached.lastUpdate) < MAX_GITHUB_LOOKUP_AGE)
+                return cached.content;
 
             return null;
         }

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Claunia.PropertyList;
 using LiteDB;
-using Utilities = VRC.PackageManagement.Core.Utilities;
 using VRCLibLogger = VRC.PackageManagement.VRCLibLogger;
 
 namespace VRC.CreatorCompanion.Core
@@ -189,7 +188,7 @@ namespace VRC.CreatorCompanion.Core
                 EnableRaisingEvents = true
             };
             
-            var linelist = new List<string>();
+            var editorPaths = new List<string>();
             hubProcess.OutputDataReceived += (sender, eventArgs) =>
             {
                 if (string.IsNullOrWhiteSpace(eventArgs.Data)) return;
@@ -203,7 +202,7 @@ namespace VRC.CreatorCompanion.Core
                 {
                     editorPath = Path.Combine(editorPath, "Contents", "MacOS", "Unity");
                 }
-                linelist.Add(editorPath);
+                editorPaths.Add(editorPath);
             };
             hubProcess.Start();
             hubProcess.BeginOutputReadLine();
@@ -212,7 +211,7 @@ namespace VRC.CreatorCompanion.Core
             else
                 hubProcess.WaitForExit(); // lets the output handler see every line
 
-            return linelist;
+            return editorPaths;
         }
 
         /// <summary>
@@ -248,8 +247,8 @@ namespace VRC.CreatorCompanion.Core
         {
             // The reasons for every split here is so far Magic
             if (command == null) return "";
-            string[] split1 = command.Split('"');
-            return split1.Length < 2 ? "" : split1[1];
+            string[] parts = command.Split('"');
+            return parts.Length < 2 ? "" : parts[1];
         }
         
         private static void AddIfValidAndNew(string? path, ICollection<string> collection)

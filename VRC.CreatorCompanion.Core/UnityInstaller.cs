@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using VRC.CreatorCompanion.Core;
 using VRC.PackageManagement.Core;
 using VRC.PackageManagement.Core.Types;
-using Utilities = VRC.PackageManagement.Core.Utilities;
 using VRCLibLogger = VRC.PackageManagement.VRCLibLogger;
 
 // ReSharper disable MemberCanBePrivate.Global - it's going to be used by VCC
@@ -165,7 +164,7 @@ namespace VRC.CreatorCompanion.Core
                 EnableRaisingEvents = true
             };
             
-            var hubInstaller = await ProcessAsyncHelper.RunAsync(
+            var result = await ProcessAsyncHelper.RunAsync(
                 installerProcess,
                 stdOutCallback ?? VRCLibLogger.StdOut,
                 stdErrCallback ?? VRCLibLogger.StdErr);
@@ -186,7 +185,7 @@ namespace VRC.CreatorCompanion.Core
                 }
             }
 
-            VRCLibLogger.SaveStringAsLog(hubInstaller.StdOut, "Unity Install");
+            VRCLibLogger.SaveStringAsLog(result.StdOut, "Unity Install");
 
             return UnityEditorList.TryFindValidUnityEditor(out _);
         }
