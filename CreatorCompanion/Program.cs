@@ -18,7 +18,6 @@ using VCCApp.Services;
 using VRC.CreatorCompanion.Core;
 using VRC.CreatorCompanion.Core.Models;
 using VRC.PackageManagement.Core;
-using CancellationTokenSource = System.Threading.CancellationTokenSource;
 using HostApplicationBuilder = Microsoft.Extensions.Hosting.HostApplicationBuilder;
 using IHost = Microsoft.Extensions.Hosting.IHost;
 using VRC.PackageManagement;
@@ -242,7 +241,7 @@ public abstract class Program
         var windowSizeData = settings?.windowSizeData;
         if (windowSizeData is { x: > 0, y: > 0 })
         {
-            MainWindow.Location = new Point(settings.windowSizeData.x, settings.windowSizeData.y);
+            MainWindow.Location = new Point(windowSizeData.x, windowSizeData.y);
         }
     }
 
@@ -375,7 +374,7 @@ public abstract class Program
 
     private static Serilog.Core.Logger SetupRichLogger(Settings settings)
     {
-        return _logger = new Serilog.LoggerConfiguration()
+        return new Serilog.LoggerConfiguration()
             .MinimumLevel.Verbose()
             .WriteTo.Debug()
             .WriteTo.LogListener(WSLogListener)
@@ -696,6 +695,6 @@ public abstract class Program
         {
             Directory.Delete(dest, true);
         }
-        Utilities.DirectoryCopy(source, Path.Combine(Templates.OfficialTemplatePath, name), true);
+        Utilities.DirectoryCopy(source, dest, true);
     }
 }

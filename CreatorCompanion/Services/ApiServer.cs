@@ -100,9 +100,9 @@ public class ApiServer
     public async Task SendWSMessage(WebSocket client, object? message)
     {
         string data;
-        if (message is string)
+        if (message is string text)
         {
-            data = message.ToString() ?? "";
+            data = text;
         }
         else
         {

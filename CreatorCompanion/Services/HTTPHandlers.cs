@@ -770,8 +770,8 @@ public class HTTPHandlers
     private static Task<IApiResponse> HandleGetHasRecommendedEditor(HttpListenerRequest request)
     {
         UnityEditorList.RefreshEditorList();
-        var recommendedVersion = VCCDatabase.Instance.UnityVersionCollection.Exists(v => v.Version == UnityEditorList.RecommendedUnityVersion);
-        return Task.FromResult<IApiResponse>(new ApiResult { success = true, data = recommendedVersion });
+        var hasRecommendedEditor = VCCDatabase.Instance.UnityVersionCollection.Exists(v => v.Version == UnityEditorList.RecommendedUnityVersion);
+        return Task.FromResult<IApiResponse>(new ApiResult { success = true, data = hasRecommendedEditor });
     }
 
     // handles unityEditors/version
@@ -1475,8 +1475,7 @@ public class HTTPHandlers
             repoIdList.Add(repoId);
         }
         if (!string.IsNullOrWhiteSpace(repoIds)) {
-            string[] repoIdsList = repoIds.Split(',');
-            repoIdList.AddRange(repoIdsList);
+            repoIdList.AddRange(repoIds.Split(','));
         }
         List<IVRCPackage> data = new();
         foreach (var repoIdToCheck in repoIdList)
@@ -1834,11 +1833,11 @@ public class HTTPHandlers
             var (success, _) = await project.MakeBackup();
             if (success)
             {
-                ApiResult backedupMessage = new() { success = true, data = new Dictionary<string, string> { { "status", "complete" }, { "message", "Project backup completed" } } };
+                ApiResult backedUpMessage = new() { success = true, data = new Dictionary<string, string> { { "status", "complete" }, { "message", "Project backup completed" } } };
                 var backedUpMessageObject = new WSMessage()
                 {
                     messageType = "backupProject",
-                    data = backedupMessage,
+                    data = backedUpMessage,
                 };
                 await Program.ApiServer.SendWSMessage(backedUpMessageObject);
             }
@@ -2215,58 +2214,58 @@ public class HTTPHandlers
         var result = await UnityInstaller.InstallUnity(version, body.changeset, async (o, args) =>
         {
             var statusMessage = "";
-            var progressMessage = 0f;
-            var messageMessage = "";
+            var progressValue = 0f;
+            var messageText = "";
             if (args.Data.Contains("queued for download") && args.Data.Contains("Unity"))
             {
                 statusMessage = "downloading";
-                progressMessage = 0f;
-                messageMessage = "Queuing download";
+                progressValue = 0f;
+                messageText = "Queuing download";
             }
             else if (args.Data.Contains("downloading") && args.Data.Contains("Unity") && args.Data.Contains('%'))
             {
                 var splitData = args.Data.Split("downloading ")[1];
                 var progress = float.Parse(splitData.Remove(splitData.Length - 1)) / 100;
                 statusMessage = "downloading";
-                progressMessage = progress;
-                messageMessage = "Downloading Unity installer";
+                progressValue = progress;
+                messageText = "Downloading Unity installer";
             }
             else if (args.Data.Contains("Unity") && args.Data.Contains("queued for install"))
             {
                 statusMessage = "installing";
-                progressMessage = -1;
-                messageMessage = "Queuing Unity editor install";
+                progressValue = -1;
+                messageText = "Queuing Unity editor install";
             }
             else if (args.Data.Contains("Unity") && args.Data.Contains("installing..."))
             {
                 statusMessage = "installing";
-                progressMessage = -1;
-                messageMessage = "Installing Unity editor";
+                progressValue = -1;
+                messageText = "Installing Unity editor";
             }
             else if (args.Data.Contains("Unity") && args.Data.Contains("installed successfully"))
             {
                 statusMessage = "installing";
-                progressMessage = 1;
-                messageMessage = "Successfully installed Unity editor";
+                progressValue = 1;
+                messageText = "Successfully installed Unity editor";
             }
             else if (args.Data.Contains("Android") && args.Data.Contains("queued for install") && !androidQueued)
             {
                 androidQueued = true;
                 statusMessage = "installing";
-                progressMessage = -1;
-                messageMessage = "Queuing Android Build Support install";
+                progressValue = -1;
+                messageText = "Queuing Android Build Support install";
             }
             else if (args.Data.Contains("Android") && args.Data.Contains("installing..."))
             {
                 statusMessage = "installing";
-                progressMessage = -1;
-                messageMessage = "Installing Android Build Support";
+                progressValue = -1;
+                messageText = "Installing Android Build Support";
             }
             else if (args.Data.Contains("Android") && args.Data.Contains("installed successfully"))
             {
                 statusMessage = "installing";
-                progressMessage = 1;
-                messageMessage = "Successfully installed Android Build Support";
+                progressValue = 1;
+                messageText = "Successfully installed Android Build Support";
             }
             else if (args.Data.ToLower().Contains("error"))
             {
@@ -2295,7 +2294,7 @@ public class HTTPHandlers
                 };
                 await Program.ApiServer.SendWSMessage(failureMessageObject);
             }
-            if (statusMessage == "" && progressMessage == 0 && messageMessage == "") return;
+            if (statusMessage == "" && progressValue == 0 && messageText == "") return;
             if (statusMessage != "failure")
             {
                 var message = new ApiResult
@@ -2304,8 +2303,8 @@ public class HTTPHandlers
                     data = new Dictionary<string, object>
                     {
                         {"status", statusMessage},
-                        {"progress", progressMessage},
-                        {"message", messageMessage},
+                        {"progress", progressValue},
+                        {"message", messageText},
                     }
                 };
                 var statusMessageObject = new WSMessage()
@@ -2422,13 +2421,13 @@ public class HTTPHandlers
 
             if (!logMatch.Success)
             {
-                LogEvent errorEvent = new()
+                LogEvent unparsedEvent = new()
                 {
                     Message = fullLogLine,
                     Level = LogEventLevel.Information,
                     Timestamp = DateTime.Now
                 };
-                logs.Add(errorEvent);
+                logs.Add(unparsedEvent);
                 continue;
             }
 
