@@ -30,7 +30,7 @@ public sealed class MigrationFixture : IDisposable
     }
 }
 
-// Issue 7: project migrations and the editors they start, with the stand-in repository server and Unity editor
+// Project migrations and the editors they start, with the stand-in repository server and Unity editor
 public class MigrationTests(MigrationFixture fixture) : IClassFixture<MigrationFixture>
 {
     TestApp App => fixture.App;

@@ -16,7 +16,7 @@ public sealed class PackageFixture : IDisposable
     }
 }
 
-// Issue 5: project packages, with the stand-in repository server (stubs/repos)
+// Project packages, with the stand-in repository server (stubs/repos)
 public class PackageTests(PackageFixture fixture) : IClassFixture<PackageFixture>
 {
     const string Base = "com.weldaria.base", Avatars = "com.weldaria.avatars";

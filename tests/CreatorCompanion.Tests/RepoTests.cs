@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace CreatorCompanion.Tests;
 
-// Issue 3: settings endpoints, package lists, user package folders, repositories (stand-in server stubs/repos)
+// Settings endpoints, package lists, user package folders, repositories (stand-in server stubs/repos)
 public class RepoTests
 {
     const string Community = "http://localhost:8765/community.json", CommunityId = "com.weldaria.vpm-repos.community";
