@@ -90,7 +90,7 @@ namespace VRC.CreatorCompanion.Core
                 CreateNoWindow = true,
             };
 
-            Process proc = new Process
+            using Process proc = new Process
             {
                 StartInfo = startInfo,
                 EnableRaisingEvents = true

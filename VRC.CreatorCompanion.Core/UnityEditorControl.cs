@@ -74,12 +74,12 @@ namespace VRC.CreatorCompanion.Core
                 if (!UnityEditorList.TryFindValidUnityEditor(out bool editorExists))
                 {
                     VRCLibLogger.Log.Error(editorExists
-                        ? $"Cannot find Unity Editor at {pathToUnityExe}"
-                        : $"Found a Unity Editor with an unsupported version at {pathToUnityExe}. Please install one of the supported versions: {string.Join(",", UnityEditorList.SupportedUnityVersions)}");
+                        ? $"Found a Unity Editor with an unsupported version at {pathToUnityExe}. Please install one of the supported versions: {string.Join(",", UnityEditorList.SupportedUnityVersions)}"
+                        : $"Cannot find Unity Editor at {pathToUnityExe}");
                     return null;
                 }
+                pathToUnityExe = Settings.Load().preferredUnityEditors.Values.FirstOrDefault();
                 VRCLibLogger.LogInfo($"Unity path was not set, found it at {pathToUnityExe}, saving to settings.");
-                pathToUnityExe = Settings.Load().pathToUnityExe;
             }
 
             var process = new Process();

@@ -182,7 +182,7 @@ namespace VRC.CreatorCompanion.Core
                 UseShellExecute = false, // Required for stream capture functionality
             };
             
-            var hubProcess = new Process
+            using var hubProcess = new Process
             {
                 StartInfo = startInfo,
                 EnableRaisingEvents = true
@@ -207,9 +207,11 @@ namespace VRC.CreatorCompanion.Core
             hubProcess.Start();
             hubProcess.BeginOutputReadLine();
             if (!hubProcess.WaitForExit(60 * 1000))
+            {
                 VRCLibLogger.LogError("Unity Hub took longer than 60s to list editors");
-            else
-                hubProcess.WaitForExit(); // lets the output handler see every line
+                hubProcess.Kill(true);
+            }
+            hubProcess.WaitForExit(); // lets the output handler see every line
 
             return editorPaths;
         }
@@ -317,17 +319,18 @@ namespace VRC.CreatorCompanion.Core
                 VRCLibLogger.LogInfo("Found No Supported Editors");
                 VCCDatabase.Instance.UnityVersionCollection.DeleteAll();
                 settings.pathToUnityExe = "";
+                settings.preferredUnityEditors?.Clear();
                 settings.Save();
                 return false;
             }
             
-            // Iterate over the matches that were or weren't on the hub, delete ones that aren't on the hub anymore
+            // Iterate over the matches that were or weren't on the hub, delete ones that aren't on the hub or on disk anymore
             foreach (UnityVersion dbEditor in dbEditors)
             {
-                if (dbEditor.LoadedFromHub && !unityEditors.Contains(dbEditor.Path))
+                if ((dbEditor.LoadedFromHub && !unityEditors.Contains(dbEditor.Path)) || !File.Exists(dbEditor.Path))
                 {
                     VCCDatabase.Instance.UnityVersionCollection.Delete(dbEditor.UnityVersionId);
-                    VRCLibLogger.LogVerbose(string.Format("Removed {0} from database as it was removed from Unity Hub",
+                    VRCLibLogger.LogVerbose(string.Format("Removed {0} from database as it was removed from Unity Hub or from disk",
                         dbEditor.UnityVersionId));
                 }
             }
