@@ -79,7 +79,9 @@ public class ApiServer
             if (!(locked = await WSLock.WaitAsync(WS_LOCK_TIMEOUT)))
                 throw new TimeoutException($"Timed out after {WS_LOCK_TIMEOUT} ms waiting to send");
 
-            foreach (WebSocket socket in ConnectedClients.ToArray())
+            WebSocket[] clients;
+            lock (ConnectedClients) clients = ConnectedClients.ToArray();
+            foreach (WebSocket socket in clients)
             {
                 if (socket.State == WebSocketState.Open)
                 {
@@ -176,7 +178,7 @@ public class ApiServer
             var webSocketContext = await context.AcceptWebSocketAsync(null);
 
             var socket = webSocketContext.WebSocket;
-            ConnectedClients.Add(socket);
+            lock (ConnectedClients) ConnectedClients.Add(socket);
 
             // Send an initial message to signal connection has been established
             var welcomeMessage = new WSMessage
@@ -198,7 +200,13 @@ public class ApiServer
                 {
                     // Buffer to receive the message from the client
                     var receiveBuffer = new ArraySegment<byte>(new byte[4096]);
-                    var receiveResult = await socket.ReceiveAsync(receiveBuffer, Token);
+                    var received = new MemoryStream();
+                    WebSocketReceiveResult receiveResult;
+                    do
+                    {
+                        receiveResult = await socket.ReceiveAsync(receiveBuffer, Token);
+                        received.Write(receiveBuffer.Array!, 0, receiveResult.Count);
+                    } while (!receiveResult.EndOfMessage);
 
                     // Parse the received message
                     if (receiveResult.MessageType == WebSocketMessageType.Close)
@@ -207,7 +215,7 @@ public class ApiServer
                         continue;
                     }
 
-                    var receivedMessageJson = Encoding.UTF8.GetString(receiveBuffer).TrimEnd('\0');
+                    var receivedMessageJson = Encoding.UTF8.GetString(received.ToArray()).TrimEnd('\0');
 
                     var receivedMessage = JsonSerializer.Deserialize<WSMessage>(receivedMessageJson);
 
@@ -218,7 +226,8 @@ public class ApiServer
                         {
                             if (connectedProjects.ContainsValue(projectFullName))
                             {
-                                var staleSocket = connectedProjects.FindFirstKeyByValue(projectFullName);
+                                WebSocket staleSocket;
+                                lock (connectedProjects) staleSocket = connectedProjects.FindFirstKeyByValue(projectFullName);
                                 if (staleSocket != null)
                                 {
                                     try
@@ -228,14 +237,15 @@ public class ApiServer
                                     }
                                     finally
                                     {
-                                        connectedProjects.Remove(staleSocket);
+                                        lock (connectedProjects) connectedProjects.Remove(staleSocket);
                                     }
                                 }
                             }
-                            connectedProjects.Add(socket, projectFullName);
+                            lock (connectedProjects) connectedProjects.Add(socket, projectFullName);
                             VRCLibLogger.LogVerbose($"{projectFullName} has connected to the VCC.");
                             VCCDatabase.Instance.ProjectsCollection.FindOne(p => p.Path == projectFullName)?.UpdateFromUnityProject(new UnityProject(projectFullName));
-                            var client = ConnectedClients[0]!;
+                            WebSocket client;
+                            lock (ConnectedClients) client = ConnectedClients[0]!;
 
                             await SendWSMessage(client, receivedMessage);
                         }
@@ -267,7 +277,7 @@ public class ApiServer
                     if (connectedProjects.ContainsKey(socket))
                         await NotifyProjectClosure(socket);
                 }
-                ConnectedClients.Remove(socket);
+                lock (ConnectedClients) ConnectedClients.Remove(socket);
                 socket.Dispose(); // Dispose of the socket only once
                 VRCLibLogger.LogVerbose($"Closing a websocket connection.");
             }
@@ -283,7 +293,8 @@ public class ApiServer
         if (connectedProjects.ContainsKey(socket))
         {
             VRCLibLogger.LogInfo($"{connectedProjects[socket]} has disconnected.");
-            var client = ConnectedClients[0]!;
+            WebSocket client;
+            lock (ConnectedClients) client = ConnectedClients[0]!;
             if (client.State == WebSocketState.Open)
             {
                 var wsMessage = new WSMessage
@@ -293,7 +304,7 @@ public class ApiServer
                 };
                 await SendWSMessage(client, wsMessage);
             }
-            connectedProjects.Remove(socket);
+            lock (connectedProjects) connectedProjects.Remove(socket);
         }
     }
 
@@ -423,7 +434,9 @@ public class ApiServer
 
     public void Close()
     {
-        foreach (var client in ConnectedClients.ToArray())
+        WebSocket[] clients;
+        lock (ConnectedClients) clients = ConnectedClients.ToArray();
+        foreach (var client in clients)
         {
             try
             {

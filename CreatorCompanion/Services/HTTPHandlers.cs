@@ -1123,7 +1123,14 @@ public class HTTPHandlers
             var project = new UnityProject(projectPath);
             // Check if the project exists
             if (!project.valid)
+            {
+                if (finalPathsList.Count > 1)
+                {
+                    VRCLibLogger.LogError("The requested project path is not a valid Unity project: " + projectPath);
+                    continue;
+                }
                 return HandleAddExistingProjectsInSubfolders(projectPath);
+            }
             VCCDatabase.Instance.ProjectsCollection.Insert((Project)project);
             settings.AddProject(projectPath);
             if (!projectPath.Contains(AppContext.BaseDirectory))
@@ -1148,7 +1155,7 @@ public class HTTPHandlers
                     }
                 };
                 await Program.ApiServer.SendWSMessage(message);
-                break;
+                addedProjects++;
             }
         }
         if (finalPathsList.Count == 1)

@@ -52,7 +52,7 @@ public class VCCSchemeHandlers
                 var headerParts = headerValue.Split(':', 2);
                 if (headerParts.Length == 2)
                 {
-                    headers.Add(headerParts[0].Trim(), headerParts[1].Trim());
+                    headers[headerParts[0].Trim()] = headerParts[1].Trim();
                 }
             }
         }
