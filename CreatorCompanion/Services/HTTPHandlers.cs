@@ -1420,7 +1420,7 @@ public class HTTPHandlers
             foreach (string header in individualHeaders) {
                 string[] headerParts = header.Split(':');
                 if (headerParts.Length == 2) {
-                    headers.Add(headerParts[0], headerParts[1]);
+                    headers[headerParts[0]] = headerParts[1];
                 }
             }
         }
@@ -1989,7 +1989,7 @@ public class HTTPHandlers
                 VRCLibLogger.LogInfo($"Launching Unity {dbEditor.Version} to finalize migration");
                 VPMProjectManifest.DeleteLegacyPackageFolders(result.Path);
                 var openResult = UnityEditorControl.OpenProject(result.Path, out var process, dbEditor.Path);
-                if (!process.HasExited) {
+                if (openResult && !process.HasExited) {
                     lock (Instances.SpawnedProcesses) {
                         Instances.SpawnedProcesses.Add(result.Path, process);
                     }
